@@ -500,6 +500,25 @@ namespace wiiimouto
 		}
 
 		private 
+			unsafe void Form1_Shown(object sender, System.EventArgs e)
+		{
+			// All four remotes are zeroed native structs before any of them connects, since the
+			// heartbeat worker reads byte 116 of each. Remote 1 claims the first device found.
+			this.wiimote1 = (cWiiMote*)Marshal.AllocHGlobal(sizeof(cWiiMote));
+			*this.wiimote1 = new cWiiMote();
+			this.wiimote2 = (cWiiMote*)Marshal.AllocHGlobal(sizeof(cWiiMote));
+			*this.wiimote2 = new cWiiMote();
+			this.wiimote3 = (cWiiMote*)Marshal.AllocHGlobal(sizeof(cWiiMote));
+			*this.wiimote3 = new cWiiMote();
+			this.wiimote4 = (cWiiMote*)Marshal.AllocHGlobal(sizeof(cWiiMote));
+			*this.wiimote4 = new cWiiMote();
+			this.InitializeWiimote(this.wiimote1);
+			this.InitializeWiimote(this.wiimote2);
+			this.InitializeWiimote(this.wiimote3);
+			this.InitializeWiimote(this.wiimote4);
+		}
+
+		private 
 			void Form1_KeyPress(object sender, System.Windows.Forms.KeyPressEventArgs e)
 		{
 			// KeyPreview is on, so Escape (0x1B) reaches the form even while the Flash control has
@@ -517,6 +536,25 @@ namespace wiiimouto
 			// though its path has not changed.
 			this.InitializeFlash(this.currentPath + "\\EmptyMovie.swf");
 			this.InitializeFlash(this.swfPath);
+		}
+
+		private 
+			unsafe string getWiimoteValue(cWiiMote* targetWiimote)
+		{
+			// Bytes 0 to 10 hold the buttons A, B, 1, 2, +, -, HOME, up, down, left and right, in
+			// order; bytes 12, 16 and 20 hold the acceleration x, y and z in g, as floats.
+			string[] buttons = new string[] { "a", "b", "one", "two", "plus", "minus", "home", "up", "down", "left", "right" };
+			string text = "";
+			for (int i = 0; i < buttons.Length; i++)
+			{
+				text += "<property id=\"" + buttons[i] + "\"><" + (*(bool*)((long)targetWiimote+i)).ToString().ToLower() + "/></property>";
+			}
+			string[] axes = new string[] { "x", "y", "z" };
+			for (int i = 0; i < axes.Length; i++)
+			{
+				text += "<property id=\"" + axes[i] + "\"><number>" + (*(float*)((long)targetWiimote+12+4*i)).ToString(System.Globalization.CultureInfo.InvariantCulture) + "</number></property>";
+			}
+			return text;
 		}
 
 		private 
