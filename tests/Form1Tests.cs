@@ -106,6 +106,23 @@ namespace wiiimouto.Tests
 		}
 
 		[Fact]
+		public void ReloadPlaysTheEmptyMovieThenTheChosenOne()
+		{
+			Form1 form = Start();
+			string path = OpenMovie(form);
+
+			((Button)Field(form, "buttonReload")).PerformClick();
+
+			// Under the test runner the program's folder is the runner's: the empty movie that ships
+			// stands beside wiiimouto.exe, and is played from there to show that it loads.
+			Assert.EndsWith(" " + Application.StartupPath + "\\EmptyMovie.swf" + Environment.NewLine + "playing " + path + Environment.NewLine, this.output.ToString());
+			AxShockwaveFlash player = Player(form);
+			player.Movie = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "EmptyMovie.swf");
+			player.Play();
+			Assert.EndsWith("playing " + player.Movie + Environment.NewLine, this.output.ToString());
+		}
+
+		[Fact]
 		public void FullScreenByTheButtonAndBackByEscape()
 		{
 			Form1 form = Start();
@@ -156,6 +173,24 @@ namespace wiiimouto.Tests
 			Application.DoEvents();
 
 			Assert.True(form.IsDisposed);
+		}
+
+		[Fact]
+		public void CloseTurnsOffAndDisconnectsEveryRemote()
+		{
+			Environment.SetEnvironmentVariable("WIIMOTE_REMOTES", "4");
+			Form1 form = Start();
+			Invoke(form, "setWiimote1LEDs", "<true/><true/><false/><false/>");
+			Invoke(form, "setWiimote3LEDs", "<false/><false/><true/><true/>");
+
+			form.Close();
+
+			for (int number = 1; number <= 4; number++)
+			{
+				cWiiMote* remote = Remote(form, number);
+				Assert.False(remote->led1 || remote->led2 || remote->led3 || remote->led4 || remote->connected);
+			}
+			Assert.Contains("remote 3: LEDs off off off off, rumble off", this.output.ToString());
 		}
 
 		[Fact]

@@ -73,7 +73,7 @@ namespace wiiimouto
 
 		private void Cleanup()
 		{
-			// Only controllers 1 and 2 have their LEDs turned off and are disconnected here.
+			// Every controller has its LEDs turned off and is disconnected here.
 			cWiiMote* ptr = wiimote1;
 			if (ptr != null)
 			{
@@ -85,6 +85,18 @@ namespace wiiimouto
 			{
 				this.setWiimoteLEDs(wiimote2, false, false, false, false);
 				WiimoteNative.Disconnect(wiimote2);
+			}
+			ptr = wiimote3;
+			if (ptr != null)
+			{
+				this.setWiimoteLEDs(wiimote3, false, false, false, false);
+				WiimoteNative.Disconnect(wiimote3);
+			}
+			ptr = wiimote4;
+			if (ptr != null)
+			{
+				this.setWiimoteLEDs(wiimote4, false, false, false, false);
+				WiimoteNative.Disconnect(wiimote4);
 			}
 			System.ComponentModel.Container obj = this.components;
 			if (obj != null)
@@ -176,6 +188,7 @@ namespace wiiimouto
 			base.KeyPreview = true;
 			base.Name = "Form1";
 			this.Text = "Wiiいもうと";
+			base.Load += new System.EventHandler(this.Form1_Load);
 			base.Shown += new System.EventHandler(this.Form1_Shown);
 			base.KeyPress += new System.Windows.Forms.KeyPressEventHandler(this.Form1_KeyPress);
 			((System.ComponentModel.ISupportInitialize)(this.axShockwaveFlash1)).EndInit();
@@ -492,6 +505,7 @@ namespace wiiimouto
 		private 
 			void Form1_Load(object sender, System.EventArgs e)
 		{
+			this.currentPath = System.Windows.Forms.Application.StartupPath;
 			this._bScreenMode = false;
 			this.prevFormState = base.WindowState;
 			this.prevFormStyle = base.FormBorderStyle;
