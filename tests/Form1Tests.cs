@@ -69,7 +69,7 @@ namespace wiiimouto.Tests
 		private static string OpenMovie(Form1 form)
 		{
 			string path = Path.Combine(Path.GetTempPath(), "wiiimouto-test.swf");
-			File.WriteAllBytes(path, new byte[] { 0x46, 0x57, 0x53, 10, 17, 0, 0, 0, 0, 0, 12, 1, 0, 0x40, 0, 0, 0 });
+			File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "EmptyMovie.swf"), path, true);
 			OpenFileDialog dialog = (OpenFileDialog)Field(form, "openFileDialog1");
 			dialog.FileName = path;
 			typeof(FileDialog).GetMethod("OnFileOk", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(dialog, new object[] { new CancelEventArgs() });
