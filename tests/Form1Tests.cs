@@ -158,8 +158,11 @@ namespace wiiimouto.Tests
 			Assert.True(Remote(form, 1)->rumble);
 			Assert.Equal(True, Invoke(form, "setWiimote2LEDs", "<true/><false/><false/><true/>"));
 			Assert.True(remote->led1 && !remote->led2 && !remote->led3 && remote->led4);
-			Assert.Equal(False, Invoke(form, "setWiimote4Vibration", "<true/>"));
-			Assert.True(Remote(form, 4)->rumble);
+			for (int i = 0; i < 2; i++)
+			{
+				Assert.Equal(False, Invoke(form, "setWiimote4Vibration", "<true/>"));
+				Assert.Equal(False, Invoke(form, "setWiimote3LEDs", "<true/><true/><false/><false/>"));
+			}
 			Assert.Equal("<object></object>", Invoke(form, "noSuchCall", ""));
 			form.Dispose();
 		}

@@ -578,11 +578,15 @@ namespace wiiimouto
 			
 			// Byte 76 of the native struct holds the rumble state. UpdateOutputs is sent only when
 			// the requested state differs, so repeated identical requests cost no device traffic
-			// and report true.
+			// and report true. A failed update puts the old state back, so a repeat is sent again.
 			if (*(bool*)((long)targetWiimote+76) != value)
 			{
 				*(bool*)((long)targetWiimote+76) = value;
 				result = WiimoteNative.UpdateOutputs(targetWiimote);
+				if (!result)
+				{
+					*(bool*)((long)targetWiimote+76) = !value;
+				}
 			}
 			
 			// The reply is an ActionScript external-interface property whose value is an empty
@@ -596,18 +600,24 @@ namespace wiiimouto
 		{
 			bool result;
 			// Bytes 77 to 80 hold the four LED states, in order. Nothing is written to the device
-			// when all four already match, and the result is then true.
+			// when all four already match, and the result is then true. A failed update puts the
+			// old states of bytes 77 to 80 back.
 			if (*(bool*)((long)targetWiimote+77) == led1 && *(bool*)((long)targetWiimote+78) == led2 && *(bool*)((long)targetWiimote+79) == led3 && *(bool*)((long)targetWiimote+80) == led4)
 			{
 				result = true;
 			}
 			else
 			{
+				int leds = *(int*)((long)targetWiimote+77);
 				*(bool*)((long)targetWiimote+77) = led1;
 				*(bool*)((long)targetWiimote+78) = led2;
 				*(bool*)((long)targetWiimote+79) = led3;
 				*(bool*)((long)targetWiimote+80) = led4;
 				result = WiimoteNative.UpdateOutputs(targetWiimote);
+				if (!result)
+				{
+					*(int*)((long)targetWiimote+77) = leds;
+				}
 			}
 			
 			return "<property id=\"result\"><" + result.ToString().ToLower() + "/></property>";
