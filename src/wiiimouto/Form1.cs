@@ -1,14 +1,11 @@
 namespace wiiimouto
 {
-	using Microsoft.VisualC;
 	using System;
 	using System.ComponentModel;
 	using System.Drawing;
 	using System.Runtime.InteropServices;
 	using System.Windows.Forms;
 	using System.Xml;
-
-	using wiiimouto;
 
 	unsafe public partial class Form1 : Form
 	{
@@ -204,7 +201,6 @@ namespace wiiimouto
 			this.axShockwaveFlash1.Play();
 		}
 
-		[return: MarshalAs(UnmanagedType.U1)]
 		private 
 			unsafe bool InitializeWiimote(cWiiMote* targetWiimote)
 		{
@@ -572,7 +568,7 @@ namespace wiiimouto
 		}
 
 		private 
-			unsafe string setWiimoteVibration(cWiiMote* targetWiimote, [MarshalAs(UnmanagedType.U1)] bool value)
+			unsafe string setWiimoteVibration(cWiiMote* targetWiimote, bool value)
 		{
 			bool result = true;
 			
@@ -596,7 +592,7 @@ namespace wiiimouto
 		}
 
 		private 
-			unsafe string setWiimoteLEDs(cWiiMote* targetWiimote, [MarshalAs(UnmanagedType.U1)] bool led1, [MarshalAs(UnmanagedType.U1)] bool led2, [MarshalAs(UnmanagedType.U1)] bool led3, [MarshalAs(UnmanagedType.U1)] bool led4)
+			unsafe string setWiimoteLEDs(cWiiMote* targetWiimote, bool led1, bool led2, bool led3, bool led4)
 		{
 			bool result;
 			// Bytes 77 to 80 hold the four LED states, in order. Nothing is written to the device
@@ -672,7 +668,7 @@ namespace wiiimouto
 			return this.setWiimoteLEDs(targetWiimote, led, led2, led3, led4);
 		}
 
-		protected override void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
+		protected override void Dispose(bool disposing)
 		{
 
 			if (disposing)
