@@ -71,34 +71,29 @@ namespace wiiimouto
 		private void Cleanup()
 		{
 			// Every controller has its LEDs turned off and is disconnected here.
-			cWiiMote* ptr = wiimote1;
-			if (ptr != null)
+			if (this.wiimote1 != null)
 			{
 				this.setWiimoteLEDs(wiimote1, false, false, false, false);
 				WiimoteNative.Disconnect(wiimote1);
 			}
-			ptr = wiimote2;
-			if (ptr != null)
+			if (this.wiimote2 != null)
 			{
 				this.setWiimoteLEDs(wiimote2, false, false, false, false);
 				WiimoteNative.Disconnect(wiimote2);
 			}
-			ptr = wiimote3;
-			if (ptr != null)
+			if (this.wiimote3 != null)
 			{
 				this.setWiimoteLEDs(wiimote3, false, false, false, false);
 				WiimoteNative.Disconnect(wiimote3);
 			}
-			ptr = wiimote4;
-			if (ptr != null)
+			if (this.wiimote4 != null)
 			{
 				this.setWiimoteLEDs(wiimote4, false, false, false, false);
 				WiimoteNative.Disconnect(wiimote4);
 			}
-			System.ComponentModel.Container obj = this.components;
-			if (obj != null)
+			if (this.components != null)
 			{
-				obj.Dispose();
+				this.components.Dispose();
 			}
 		}
 
@@ -207,10 +202,9 @@ namespace wiiimouto
 			// indexNum is shared across calls and moves past every tried index, whether or not it
 			// succeeded. Each controller therefore claims the next free device, and device indices
 			// 0 to 11 are tried at most once in total.
-			while (this.indexNum < (uint)12)
+			while (this.indexNum < 12)
 			{
-				uint num = this.indexNum;
-				this.indexNum = num + (uint)1;
+				uint num = this.indexNum++;
 				if (WiimoteNative.ConnectToDevice(targetWiimote, (int)num) && WiimoteNative.StartDataStream(targetWiimote))
 				{
 					return true;
@@ -414,28 +408,24 @@ namespace wiiimouto
 			// of the process. It sends a heartbeat to each controller whose flag is set.
 			while (true)
 			{
-				cWiiMote* ptr = wiimote1;
 				// Reads a byte 116 bytes into the native controller struct as a flag. This only
 				// dereferences safely when the pointer is set. The same offset is read for all
 				// four controllers.
-				if (*(bool*)((long)ptr + 116L) != false)
+				if (*(bool*)((long)this.wiimote1 + 116L))
 				{
-					WiimoteNative.HeartBeat(ptr, 1);
+					WiimoteNative.HeartBeat(this.wiimote1, 1);
 				}
-				cWiiMote* ptr2 = wiimote2;
-				if (*(bool*)((long)ptr2 + 116L) != false)
+				if (*(bool*)((long)this.wiimote2 + 116L))
 				{
-					WiimoteNative.HeartBeat(ptr2, 1);
+					WiimoteNative.HeartBeat(this.wiimote2, 1);
 				}
-				cWiiMote* ptr3 = wiimote3;
-				if (*(bool*)((long)ptr3 + 116L) != false)
+				if (*(bool*)((long)this.wiimote3 + 116L))
 				{
-					WiimoteNative.HeartBeat(ptr3, 1);
+					WiimoteNative.HeartBeat(this.wiimote3, 1);
 				}
-				cWiiMote* ptr4 = wiimote4;
-				if (*(bool*)((long)ptr4 + 116L) != false)
+				if (*(bool*)((long)this.wiimote4 + 116L))
 				{
-					WiimoteNative.HeartBeat(ptr4, 1);
+					WiimoteNative.HeartBeat(this.wiimote4, 1);
 				}
 			}
 		}
@@ -449,9 +439,8 @@ namespace wiiimouto
 			{
 				this.backgroundWorker1.RunWorkerAsync();
 			}
-			string text = this.openFileDialog1.FileName;
-			this.swfPath = text;
-			this.InitializeFlash(text);
+			this.swfPath = this.openFileDialog1.FileName;
+			this.InitializeFlash(this.swfPath);
 		}
 
 		private 
@@ -474,8 +463,7 @@ namespace wiiimouto
 					base.WindowState = FormWindowState.Normal;
 				}
 				this.panel2.Dock = DockStyle.Fill;
-				Size clientSize = base.ClientSize;
-				this.prevFormSize = clientSize;
+				this.prevFormSize = base.ClientSize;
 				base.FormBorderStyle = FormBorderStyle.None;
 				base.WindowState = FormWindowState.Maximized;
 				this.buttonFullScreen.Text = "NomalScreen";
@@ -505,8 +493,7 @@ namespace wiiimouto
 			this._bScreenMode = false;
 			this.prevFormState = base.WindowState;
 			this.prevFormStyle = base.FormBorderStyle;
-			Size size = base.Size;
-			this.prevFormSize = size;
+			this.prevFormSize = base.Size;
 		}
 
 		private 
@@ -627,14 +614,10 @@ namespace wiiimouto
 			bool led3 = false;
 			bool led4 = false;
 			
-			char[] array = new char[]
-			{
-				' '
-			};
 			// Four space-separated tokens are expected, such as "true false false true". Any other
 			// count leaves all four LEDs false, so malformed input switches every LED off rather
 			// than being ignored.
-			string[] array2 = parameter.Split(array);
+			string[] array2 = parameter.Split(' ');
 			if (array2.Length == 4)
 			{
 				led = (array2[0] == "true");
