@@ -217,70 +217,70 @@ namespace wiiimouto
 			unsafe void axShockwaveFlash1_FlashCall(object sender, AxShockwaveFlashObjects._IShockwaveFlashEvents_FlashCallEvent e)
 		{
 			string text;
-			System.Xml.XPath.XPathNavigator navigator;
+			System.Xml.XPath.XPathNavigator arguments;
 			System.Xml.XmlDocument document = new System.Xml.XmlDocument();
 			// A null resolver stops the request XML from pulling in external entities or DTDs.
 			document.XmlResolver = null;
 			document.LoadXml(e.request);
-			System.Xml.XPath.XPathNavigator navigator2 = document.CreateNavigator();
-			navigator2.MoveToRoot();
-			string text2 = navigator2.SelectSingleNode("/invoke").GetAttribute("name", "");
-			navigator = navigator2.SelectSingleNode("/invoke/arguments");
-			navigator.MoveToFirstChild();
+			System.Xml.XPath.XPathNavigator root = document.CreateNavigator();
+			root.MoveToRoot();
+			string name = root.SelectSingleNode("/invoke").GetAttribute("name", "");
+			arguments = root.SelectSingleNode("/invoke/arguments");
+			arguments.MoveToFirstChild();
 			text = "<object>";
 			// An unknown name still returns an empty <object></object>, so the movie always gets a
 			// value back.
-			if (text2 == "exit")
+			if (name == "exit")
 			{
 				System.Windows.Forms.Application.Exit();
 			}
-			else if (text2 == "getWiimoteAllValue" || text2 == "getWiimote1Value")
+			else if (name == "getWiimoteAllValue" || name == "getWiimote1Value")
 			{
 				text += this.getWiimoteValue(wiimote1);
 			}
-			else if (text2 == "getWiimote2Value")
+			else if (name == "getWiimote2Value")
 			{
 				text += this.getWiimoteValue(wiimote2);
 			}
-			else if (text2 == "getWiimote3Value")
+			else if (name == "getWiimote3Value")
 			{
 				text += this.getWiimoteValue(wiimote3);
 			}
-			else if (text2 == "getWiimote4Value")
+			else if (name == "getWiimote4Value")
 			{
 				text += this.getWiimoteValue(wiimote4);
 			}
-			else if (text2 == "setWiimoteVibration" || text2 == "setWiimote1Vibration")
+			else if (name == "setWiimoteVibration" || name == "setWiimote1Vibration")
 			{
-				text += this.setWiimoteVibration(wiimote1, navigator.Name == "true");
+				text += this.setWiimoteVibration(wiimote1, arguments.Name == "true");
 			}
-			else if (text2 == "setWiimote2Vibration")
+			else if (name == "setWiimote2Vibration")
 			{
-				text += this.setWiimoteVibration(wiimote2, navigator.Name == "true");
+				text += this.setWiimoteVibration(wiimote2, arguments.Name == "true");
 			}
-			else if (text2 == "setWiimote3Vibration")
+			else if (name == "setWiimote3Vibration")
 			{
-				text += this.setWiimoteVibration(wiimote3, navigator.Name == "true");
+				text += this.setWiimoteVibration(wiimote3, arguments.Name == "true");
 			}
-			else if (text2 == "setWiimote4Vibration")
+			else if (name == "setWiimote4Vibration")
 			{
-				text += this.setWiimoteVibration(wiimote4, navigator.Name == "true");
+				text += this.setWiimoteVibration(wiimote4, arguments.Name == "true");
 			}
-			else if (text2 == "setWiimote1LEDs")
+			else if (name == "setWiimote1LEDs")
 			{
-				text += this.setWiimoteLEDs(wiimote1, navigator);
+				text += this.setWiimoteLEDs(wiimote1, arguments);
 			}
-			else if (text2 == "setWiimote2LEDs")
+			else if (name == "setWiimote2LEDs")
 			{
-				text += this.setWiimoteLEDs(wiimote2, navigator);
+				text += this.setWiimoteLEDs(wiimote2, arguments);
 			}
-			else if (text2 == "setWiimote3LEDs")
+			else if (name == "setWiimote3LEDs")
 			{
-				text += this.setWiimoteLEDs(wiimote3, navigator);
+				text += this.setWiimoteLEDs(wiimote3, arguments);
 			}
-			else if (text2 == "setWiimote4LEDs")
+			else if (name == "setWiimote4LEDs")
 			{
-				text += this.setWiimoteLEDs(wiimote4, navigator);
+				text += this.setWiimoteLEDs(wiimote4, arguments);
 			}
 			text += "</object>";
 			this.axShockwaveFlash1.SetReturnValue(text);
@@ -609,7 +609,7 @@ namespace wiiimouto
 		private 
 			unsafe string setWiimoteLEDs(cWiiMote* targetWiimote, string parameter)
 		{
-			bool led = false;
+			bool led1 = false;
 			bool led2 = false;
 			bool led3 = false;
 			bool led4 = false;
@@ -617,22 +617,22 @@ namespace wiiimouto
 			// Four space-separated tokens are expected, such as "true false false true". Any other
 			// count leaves all four LEDs false, so malformed input switches every LED off rather
 			// than being ignored.
-			string[] array2 = parameter.Split(' ');
-			if (array2.Length == 4)
+			string[] tokens = parameter.Split(' ');
+			if (tokens.Length == 4)
 			{
-				led = (array2[0] == "true");
-				led2 = (array2[1] == "true");
-				led3 = (array2[2] == "true");
-				led4 = (array2[3] == "true");
+				led1 = (tokens[0] == "true");
+				led2 = (tokens[1] == "true");
+				led3 = (tokens[2] == "true");
+				led4 = (tokens[3] == "true");
 			}
 			
-			return this.setWiimoteLEDs(targetWiimote, led, led2, led3, led4);
+			return this.setWiimoteLEDs(targetWiimote, led1, led2, led3, led4);
 		}
 
 		private 
 			unsafe string setWiimoteLEDs(cWiiMote* targetWiimote, System.Xml.XPath.XPathNavigator parameter)
 		{
-			bool led = false;
+			bool led1 = false;
 			bool led2 = false;
 			bool led3 = false;
 			bool led4 = false;
@@ -640,7 +640,7 @@ namespace wiiimouto
 			// Each argument is read from the element name of the current child, so <true/> counts
 			// as on and anything else as off. This relies on the caller having moved to the first
 			// argument child.
-			led =  (parameter.Name == "true");
+			led1 =  (parameter.Name == "true");
 			parameter.MoveToNext();
 			led2 =  (parameter.Name == "true");
 			parameter.MoveToNext();
@@ -648,7 +648,7 @@ namespace wiiimouto
 			parameter.MoveToNext();
 			led4 =  (parameter.Name == "true");
 			
-			return this.setWiimoteLEDs(targetWiimote, led, led2, led3, led4);
+			return this.setWiimoteLEDs(targetWiimote, led1, led2, led3, led4);
 		}
 
 		protected override void Dispose(bool disposing)
